@@ -1,0 +1,116 @@
+using BraroRen.TypograFix.Common;
+using BraroRen.TypograFixImpl;
+using Xunit;
+
+namespace BraroRen.TypograFixTests
+{
+    // one test a job of Generator.Generate, with the faults seen in it
+    public class GeneratorTests
+    {
+        private static string Convert(string text, ConversionOptions options = null, Generator generator = null)
+        {
+            ConversionStatus status;
+            string message;
+            return (generator ?? new Generator()).Generate(text, options ?? new ConversionOptions(), 5000, true, out status, out message);
+        }
+
+        [Fact]
+        public void PlainTextGetsTypography()
+        {
+            Assert.Equal("He said &ldquo;hello&rdquo; &mdash; it&rsquo;s 4&times;4 &copy; 21<sup>st</sup> &hellip; &lsquo;bye&rsquo;",
+                Convert("He said \"hello\" -- it's 4x4 (c) 21st ... 'bye'"));
+            Assert.Equal("a &rarr; b &larr; c &rArr; d &lArr; e &amp; f", Convert("a --&gt; b &lt;-- c ==&gt; d &lt;== e & f"));
+        }
+
+        [Fact]
+        public void OptionalConversions()
+        {
+            var options = new ConversionOptions
+            {
+                ConvertApprox = true, ConvertPM = true, ConvertSuper = true, SpacesPerTab = 2,
+                AngledDoubleQuotes = true, ObfuscateAt = true, DiactricsOptions = DiactricsOptions.BothAlt
+            };
+            Assert.Equal("&#8776; &plusmn; x&sup2; &nbsp;&nbsp;&nbsp;&nbsp;«q» a/a&tau;/b Göteborg",
+                Convert("~= +- x^2 \t\t\"q\" a@b Go#2teborg", options));
+            Assert.Equal("~= +- x^2 a@b Go#2teborg", Convert("~= +- x^2 a@b Go#2teborg"));
+        }
+
+        [Fact]
+        public void MarkupShortcuts()
+        {
+            var options = new ConversionOptions { BackquoteToCode = true, DoubleCurlyToPre = true };
+            Assert.Equal("<code>a--b</code> <em>em</em> <strong>strong</strong> 2*3 <pre>x--y</pre> {a}",
+                Convert("`a--b` *em* **strong** 2*3 {{x--y}} {a}", options));
+            Assert.Equal("<p>\none\n</p>\n<p>\ntwo</p>", Convert("one\ntwo", new ConversionOptions { AutoParagraphs = true }));
+        }
+
+        [Fact]
+        public void CodeIsLeftAlone()
+        {
+            Assert.Equal("<code>a -- (c) &amp; \"b\"</code> <pre>x...y</pre> e &mdash; f",
+                Convert("<code>a -- (c) & \"b\"</code> <pre>x...y</pre> e -- f"));
+            Assert.Equal("<pre>if (a &lt; b &amp;&amp; c &gt; d) x</pre>",
+                Convert("<pre>if (a < b && c > d) x</pre>", new ConversionOptions { EscapeLessGreaterInCode = true }));
+        }
+
+        [Fact]
+        public void WikiHeadings()
+        {
+            Assert.Equal("<h1>One</h1>", Convert("=One=", new ConversionOptions { WikiHeadings = true }));
+        }
+
+        [Fact]
+        public void TableOfContents()
+        {
+            var options = new ConversionOptions { GenerateToc = true, TocLabel = "Contents" };
+            Assert.Equal("<h1>Contents</h1>\n<ul>\n  <li><a href=\"#Intro\">Intro</a></li>\n  <ul>\n    <li><a href=\"#PartA\">Part A</a></li>\n  </ul>\n"
+                + "  <li><a href=\"#Intro0\">Intro</a></li>\n  <li><a href=\"#Intro1\">Intro</a></li>\n</ul>\n"
+                + "<h1><a name=\"Intro\"></a>Intro</h1>\n<h2><a name=\"PartA\"></a>Part A</h2>\n"
+                + "<h1><a name=\"Intro0\"></a>Intro</h1>\n<h1><a name=\"Intro1\"></a>Intro</h1>",
+                Convert("<h1>Intro</h1>\n<h2>Part A</h2>\n<h1>Intro</h1>\n<h1>Intro</h1>", options));
+        }
+
+        [Fact]
+        public void References()
+        {
+            var options = new ConversionOptions { ReferenceStyle = ReferenceStyle.Bracketed, RefLabel = "Refs" };
+            Assert.Equal("<h2>T</h2>\nText [<a href=\"#Reference1\" title=\"a ref\">1</a>] and [<a href=\"#Reference2\" title=\"b\">2</a>]."
+                + "<h2>Refs</h2>\n<ol>\n  <li><a name=\"Reference1\"></a>a ref</li>\n  <li><a name=\"Reference2\"></a>b</li>\n</ol>\n",
+                Convert("<h2>T</h2>\nText [a ref] and [b].", options));
+
+            options = new ConversionOptions { ReferenceStyle = ReferenceStyle.Sup, RefLabel = "Refs" };
+            Assert.Equal("Text <sup><small><a href=\"#Reference1\" title=\"a &ndash; ref\">1</a></small></sup>."
+                + "<p>Refs</p>\n<ol>\n  <li><a name=\"Reference1\"></a>a &ndash; ref</li>\n</ol>\n",
+                Convert("Text [a - ref].", options));
+        }
+
+        [Fact]
+        public void OutputOptions()
+        {
+            var options = new ConversionOptions
+            {
+                UnorderedListStyleType = ListStyleType.Square, OrderedListStyleType = ListStyleType.LowerRoman,
+                ForcePInsideLI = true, SyntaxHighlighterOptions = SyntaxHighlighterOptions.Codeproject
+            };
+            Assert.Equal("<ul style=\"list-style-type:square\"><li><p>a</p></li></ul><ol style=\"list-style-type:lower-roman\"><li><p>b</p></li></ol>"
+                + "[sourcecode lang=\"C#\"]x[/sourcecode]",
+                Convert("<ul><li>a</li></ul><ol><li>b</li></ol><pre>x</pre>", options));
+        }
+
+        [Fact]
+        public void Status()
+        {
+            ConversionStatus status;
+            string message;
+            var generator = new Generator();
+
+            generator.Generate("<p>a</p>", new ConversionOptions(), 5000, true, out status, out message);
+            Assert.Equal(ConversionStatus.Success, status);
+
+            Assert.Equal("a &amp; b &nbsp;", generator.Generate("a & b &nbsp;", new ConversionOptions(), 5000, true, out status, out message));
+            Assert.Equal(ConversionStatus.HTMLInvalid, status);
+            Assert.StartsWith("The conversion succeeded, but the input HTML is not well-formed.\n", message);
+            Assert.Contains("Line 1, position", message);
+        }
+    }
+}
