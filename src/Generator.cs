@@ -306,9 +306,8 @@ namespace BraroRen.TypograFixImpl
             // extra '='.
             for (var i = 8; i > 0; i--)
             {
-                // Without RegexOptions.Multiline, '^' matches only at the start of the whole text,
-                // so only a heading at the very beginning is converted.
-                var regex = new Regex(string.Format("^(={{{0}}})([^=]+)(={{{0}}})", i));
+                // With RegexOptions.Multiline, '^' matches at the start of every line.
+                var regex = new Regex(string.Format("^(={{{0}}})([^=]+)(={{{0}}})", i), RegexOptions.Multiline);
                 var matches = regex.Matches(text);
 
                 foreach (Match match in matches)
@@ -331,11 +330,6 @@ namespace BraroRen.TypograFixImpl
         {
             // initialise state
             var totalchars = text.Length;
-            // Returns before state is reset, so context and references keep whatever a previous
-            // call left in them.
-            if (totalchars == 0)
-                return string.Empty;
-
             var stopwatch = new Stopwatch();
             stopwatch.Start();
 
@@ -352,6 +346,9 @@ namespace BraroRen.TypograFixImpl
             // Backquote and emphasis state never carries over from a previous call.
             backquoteOpen = emphasisOpen = false;
 
+            if (totalchars == 0)
+                return string.Empty;
+
             // quotation stack
             var quotes = new Stack<char>();
 
@@ -360,6 +357,9 @@ namespace BraroRen.TypograFixImpl
 
             for (i = 0; i < totalchars; ++i)
             {
+                if (stopwatch.ElapsedMilliseconds > timeoutMsec)
+                    throw new TimeoutException();
+
                 var c = text[i];
 
                 #region find and quote all the quotations
@@ -514,7 +514,9 @@ namespace BraroRen.TypograFixImpl
 
                                 // The title attribute holds the transformed reference with every
                                 // tag stripped.
+                                var outerState = (context, backquoteOpen, emphasisOpen);
                                 var alt = Regex.Replace(Transform(reference, options, 5000, false), @"<(.|\n)*?>", String.Empty);
+                                (context, backquoteOpen, emphasisOpen) = outerState;
                                 switch (options.ReferenceStyle)
                                 {
                                     default:
@@ -618,6 +620,7 @@ namespace BraroRen.TypograFixImpl
                             // the first whitespace or at '>', and the stack drives CannotReplace,
                             // InCode and InParagraph.
                             var sb = new StringBuilder();
+                            var pushed = false;
                             while (++i < text.Length)
                             {
                                 textb.Append(text[i]);
@@ -635,9 +638,10 @@ namespace BraroRen.TypograFixImpl
                                         }
                                         while (text[i] != '"');
                                 }
-                                else if (char.IsWhiteSpace(text[i]))
+                                else if (char.IsWhiteSpace(text[i]) && !pushed)
                                 {
                                     context.Push(sb.ToString());
+                                    pushed = true;
                                 }
                                 else if (text[i] == '/')
                                 {
@@ -662,7 +666,7 @@ namespace BraroRen.TypograFixImpl
                                 }
                                 else if (text[i] == '>')
                                 {
-                                        context.Push(sb.ToString());
+                                        if (!pushed) context.Push(sb.ToString());
                                         break;
                                 }
                                 else
@@ -1009,7 +1013,6 @@ namespace BraroRen.TypograFixImpl
                             else if (i + 1 < text.Length && text[i + 1] == ' ') // singular apostrophe
                             {
                                 textb.Append("&rsquo;");
-                                quotes.Push('\'');
                             }
                             else // got to be an opening quote
                             {
@@ -1047,8 +1050,8 @@ namespace BraroRen.TypograFixImpl
                         break;
 
                     default:
-                        // drop control characters other than line breaks
-                        if (!CannotReplace && char.IsControl(text[i]) && !Environment.NewLine.Contains(text[i].ToString())) 
+                        // drop control characters other than line breaks and tabs
+                        if (!CannotReplace && char.IsControl(text[i]) && c != '\t' && !Environment.NewLine.Contains(text[i].ToString())) 
                             continue;
 
                         // add autoparagraphs if they're enabled and we're in a good place

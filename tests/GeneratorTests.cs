@@ -11,7 +11,9 @@ namespace BraroRen.TypograFixTests
         {
             ConversionStatus status;
             string message;
-            return (generator ?? new Generator()).Generate(text, options ?? new ConversionOptions(), 5000, true, out status, out message);
+            var html = (generator ?? new Generator()).Generate(text, options ?? new ConversionOptions(), 5000, true, out status, out message);
+            Assert.NotEqual(ConversionStatus.Failed, status);
+            return html;
         }
 
         [Fact]
@@ -20,6 +22,8 @@ namespace BraroRen.TypograFixTests
             Assert.Equal("He said &ldquo;hello&rdquo; &mdash; it&rsquo;s 4&times;4 &copy; 21<sup>st</sup> &hellip; &lsquo;bye&rsquo;",
                 Convert("He said \"hello\" -- it's 4x4 (c) 21st ... 'bye'"));
             Assert.Equal("a &rarr; b &larr; c &rArr; d &lArr; e &amp; f", Convert("a --&gt; b &lt;-- c ==&gt; d &lt;== e & f"));
+            // an apostrophe before a space opens no quote
+            Assert.Equal("&ldquo;the dogs&rsquo; bowl&rdquo; and &lsquo;x&rsquo;", Convert("\"the dogs' bowl\" and 'x'"));
         }
 
         [Fact]
@@ -32,7 +36,7 @@ namespace BraroRen.TypograFixTests
             };
             Assert.Equal("&#8776; &plusmn; x&sup2; &nbsp;&nbsp;&nbsp;&nbsp;«q» a/a&tau;/b Göteborg",
                 Convert("~= +- x^2 \t\t\"q\" a@b Go#2teborg", options));
-            Assert.Equal("~= +- x^2 a@b Go#2teborg", Convert("~= +- x^2 a@b Go#2teborg"));
+            Assert.Equal("~= +- x^2 a@b Go#2teborg\tz", Convert("~= +- x^2 a@b Go#2teborg\tz"));
         }
 
         [Fact]
@@ -49,6 +53,8 @@ namespace BraroRen.TypograFixTests
         {
             Assert.Equal("<code>a -- (c) &amp; \"b\"</code> <pre>x...y</pre> e &mdash; f",
                 Convert("<code>a -- (c) & \"b\"</code> <pre>x...y</pre> e -- f"));
+            // a tag with attributes is tracked once, so the code ends at its closing tag
+            Assert.Equal("<code class=\"x\" id=\"y\">a--b</code> c&mdash;d", Convert("<code class=\"x\" id=\"y\">a--b</code> c--d"));
             Assert.Equal("<pre>if (a &lt; b &amp;&amp; c &gt; d) x</pre>",
                 Convert("<pre>if (a < b && c > d) x</pre>", new ConversionOptions { EscapeLessGreaterInCode = true }));
         }
@@ -56,7 +62,7 @@ namespace BraroRen.TypograFixTests
         [Fact]
         public void WikiHeadings()
         {
-            Assert.Equal("<h1>One</h1>", Convert("=One=", new ConversionOptions { WikiHeadings = true }));
+            Assert.Equal("<h1>One</h1>\n<h2>Two</h2>\n<h1>Three</h1>\n", Convert("=One=\n==Two==\n=Three=\n", new ConversionOptions { WikiHeadings = true }));
         }
 
         [Fact]
@@ -82,6 +88,19 @@ namespace BraroRen.TypograFixTests
             Assert.Equal("Text <sup><small><a href=\"#Reference1\" title=\"a &ndash; ref\">1</a></small></sup>."
                 + "<p>Refs</p>\n<ol>\n  <li><a name=\"Reference1\"></a>a &ndash; ref</li>\n</ol>\n",
                 Convert("Text [a - ref].", options));
+
+            // the title's own conversion leaves the emphasis and paragraphs around it open
+            Assert.StartsWith("<em>see <sup><small><a href=\"#Reference1\" title=\"x\">1</a></small></sup> here</em> ok<p>Refs</p>",
+                Convert("*see [x] here* ok", options));
+            var paragraphs = Convert("Line one [see x]\nLine two [y]", new ConversionOptions { ReferenceStyle = ReferenceStyle.Sup, AutoParagraphs = true });
+            Assert.Contains("</sup>\n</p>\n<p>\nLine two <sup>", paragraphs);
+            Assert.Contains("</sup></p><ol>", paragraphs);
+
+            // empty text, on a new generator or after references, gives no references
+            var generator = new Generator();
+            Assert.Equal("", Convert("", options, generator));
+            Convert("Line one [see x]", options, generator);
+            Assert.Equal("", Convert("", options, generator));
         }
 
         [Fact]
@@ -111,6 +130,10 @@ namespace BraroRen.TypograFixTests
             Assert.Equal(ConversionStatus.HTMLInvalid, status);
             Assert.StartsWith("The conversion succeeded, but the input HTML is not well-formed.\n", message);
             Assert.Contains("Line 1, position", message);
+
+            generator.Generate(new string('1', 30000), new ConversionOptions(), 1, true, out status, out message);
+            Assert.Equal(ConversionStatus.Failed, status);
+            Assert.Equal("Conversion failed due to timeout.", message);
         }
     }
 }
