@@ -16,11 +16,12 @@ namespace BraroRen.TypograFixImpl
     {
         private readonly string[] codeTags = { "code", "pre" };
         private readonly string[] unsuitable = { "code", "pre", "script", "embed", "object" };
+        private readonly string[] voidTags = { "area", "base", "br", "col", "hr", "img", "input", "link", "meta", "param", "source", "track", "wbr" };
 
         private bool backquoteOpen;
         private Stack<string> context;
         private bool emphasisOpen;
-        private IList<string> references;
+        private IList<string> references = new List<string>();
 
         /// <summary>
         ///  report whether changes made to the input text matter at the current position
@@ -237,18 +238,25 @@ namespace BraroRen.TypograFixImpl
             {
                 var toc = new HtmlBuilder();
                 var lastLevel = -1;
+                var openLevels = new Stack<int>();
                 foreach (var h in headings)
                 {
                     // A deeper level opens only one <ul>, whatever the jump. h2 followed by h4
                     // nests one level, not two.
                     if (h.Level > lastLevel)
+                    {
                         toc.AppendLine("<ul>").Indent();
+                        openLevels.Push(h.Level);
+                    }
 
-                    // Going shallower closes one list per level of difference. h4 back to h2
-                    // closes two, which can close more than were opened.
+                    // Going shallower closes the lists opened for deeper levels, never the
+                    // outermost one. h1, h3 back to h1 closes the one list that h3 opened.
                     if (h.Level < lastLevel)
-                        for (var j = lastLevel - h.Level; --j >= 0; )
+                        while (openLevels.Count > 1 && openLevels.Peek() > h.Level)
+                        {
+                            openLevels.Pop();
                             toc.Unindent().AppendLine("</ul>");
+                        }
 
                     toc.AppendLine(string.Format("<li><a href=\"#{0}\">{1}</a></li>", h.TagText, h.Text));
 
@@ -567,7 +575,7 @@ namespace BraroRen.TypograFixImpl
 
 
                     case '*':
-                        if (InCode)
+                        if (CannotReplace)
                             goto default;
 
                         // One flag serves both <em> and <strong>. Whether the closer is '*' or
@@ -633,8 +641,8 @@ namespace BraroRen.TypograFixImpl
                                         do
                                         {
                                             ++i;
-                                            textb.Append(text[i]);
                                             if (i >= text.Length) break;
+                                            textb.Append(text[i]);
                                         }
                                         while (text[i] != '"');
                                 }
@@ -645,12 +653,14 @@ namespace BraroRen.TypograFixImpl
                                 }
                                 else if (text[i] == '/')
                                 {
-                                    // Any '/' is treated as a closing tag and pops the innermost
-                                    // tracked element. An empty stack is tolerated.
+                                    // A '/' pops the innermost tracked element for a closing tag
+                                    // or a pushed name ("<br />"), but not for a name that was
+                                    // never pushed ("<br/>"). An empty stack is tolerated.
+                                    var selfClosed = sb.Length > 0 && !pushed;
                                     sb = new StringBuilder();
                                     try
                                     {
-                                        context.Pop();
+                                        if (!selfClosed) context.Pop();
                                     }
                                     catch (InvalidOperationException)
                                     {
@@ -667,6 +677,8 @@ namespace BraroRen.TypograFixImpl
                                 else if (text[i] == '>')
                                 {
                                         if (!pushed) context.Push(sb.ToString());
+                                        // void elements such as <br> have no closing tag
+                                        if (Array.IndexOf(voidTags, context.Peek().ToLowerInvariant()) >= 0) context.Pop();
                                         break;
                                 }
                                 else

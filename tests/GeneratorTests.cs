@@ -46,6 +46,8 @@ namespace BraroRen.TypograFixTests
             Assert.Equal("<code>a--b</code> <em>em</em> <strong>strong</strong> 2*3 <pre>x--y</pre> {a}",
                 Convert("`a--b` *em* **strong** 2*3 {{x--y}} {a}", options));
             Assert.Equal("<p>\none\n</p>\n<p>\ntwo</p>", Convert("one\ntwo", new ConversionOptions { AutoParagraphs = true }));
+            // a void element inside a paragraph is not left open, nor does it close the paragraph
+            Assert.Equal("<p>\none<br>two<br/>x\n</p>\n<p>\nthree</p>", Convert("one<br>two<br/>x\nthree", new ConversionOptions { AutoParagraphs = true }));
         }
 
         [Fact]
@@ -55,6 +57,7 @@ namespace BraroRen.TypograFixTests
                 Convert("<code>a -- (c) & \"b\"</code> <pre>x...y</pre> e -- f"));
             // a tag with attributes is tracked once, so the code ends at its closing tag
             Assert.Equal("<code class=\"x\" id=\"y\">a--b</code> c&mdash;d", Convert("<code class=\"x\" id=\"y\">a--b</code> c--d"));
+            Assert.Equal("<script>a *b*</script> <em>c</em>", Convert("<script>a *b*</script> *c*"));
             Assert.Equal("<pre>if (a &lt; b &amp;&amp; c &gt; d) x</pre>",
                 Convert("<pre>if (a < b && c > d) x</pre>", new ConversionOptions { EscapeLessGreaterInCode = true }));
         }
@@ -74,6 +77,9 @@ namespace BraroRen.TypograFixTests
                 + "<h1><a name=\"Intro\"></a>Intro</h1>\n<h2><a name=\"PartA\"></a>Part A</h2>\n"
                 + "<h1><a name=\"Intro0\"></a>Intro</h1>\n<h1><a name=\"Intro1\"></a>Intro</h1>",
                 Convert("<h1>Intro</h1>\n<h2>Part A</h2>\n<h1>Intro</h1>\n<h1>Intro</h1>", options));
+            // going back up closes only the list that the deeper heading opened
+            Assert.StartsWith("<ul>\n  <li><a href=\"#A\">A</a></li>\n  <ul>\n    <li><a href=\"#B\">B</a></li>\n  </ul>\n  <li><a href=\"#C\">C</a></li>\n</ul>\n<h1>",
+                Convert("<h1>A</h1>\n<h3>B</h3>\n<h1>C</h1>", new ConversionOptions { GenerateToc = true }));
         }
 
         [Fact]
