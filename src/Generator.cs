@@ -212,16 +212,14 @@ namespace BraroRen.TypograFixImpl
                     var h = new HeadingEntry(level, match.Groups[2].Value);
 
                     // make sure the tag-text is uniquely named
-                    var unique = false;
-                    // "unique" is set when an earlier heading has the same suggested tag text,
-                    // which is when a suffix is needed.
+                    var duplicate = false;
                     foreach (var v in headings)
                         if (v.SuggestedTagText == h.SuggestedTagText)
-                            unique = true;
+                            duplicate = true;
 
                     // One counter serves every duplicate. Three headings named Intro give Intro,
                     // Intro0 and Intro1.
-                    h.TagText = h.SuggestedTagText + (unique ? (i++).ToString() : string.Empty);
+                    h.TagText = h.SuggestedTagText + (duplicate ? (i++).ToString() : string.Empty);
 
                     headings.Add(h);
 
