@@ -135,8 +135,7 @@ namespace BraroRen.TypograFixImpl
                         options.OrderedListStyleType != ListStyleType.Default);
 
                 // convert <pre> blocks to [sourcecode] markup
-                var shOptions = options.SyntaxHighlighterOptions;
-                if (shOptions == SyntaxHighlighterOptions.Codeproject)
+                if (options.SyntaxHighlighterOptions == SyntaxHighlighterOptions.Codeproject)
                     text = text.Replace("<pre>", "[sourcecode lang=\"C#\"]").Replace("</pre>", "[/sourcecode]");
 
                 // emit outside-links source at end
